@@ -109,6 +109,14 @@ namespace Torvino.BWICExchange
     /// </summary>
     internal sealed class BwicLinkChoice { internal RevitLinkInstance Link; public override string ToString()=>Link.Name+" ["+Link.Id.Value+"]"; }
     internal sealed class BwicTargetChoice { public long Id { get; set; } public string Label { get; set; } }
+    /// <summary>
+    /// Link Openings Batch took over the mapping command's button, so it runs that workflow.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    public sealed class LinkBatchCommand:IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data,ref string message,ElementSet elements)=>new BwicMappingCommand().Execute(data,ref message,elements);
+    }
     [Transaction(TransactionMode.Manual)]
     public sealed class BwicMappingCommand:IExternalCommand
     {

@@ -33,3 +33,20 @@ internal sealed class WallRule
     /// </summary>
     internal OpeningAllowances Allowances = new(0, 0, 0, 0, 0);
 }
+
+/// <summary>
+/// Opening allowances in mm on each side of the source opening, and the family's separate reveal.
+/// </summary>
+internal record OpeningAllowances(double Left, double Right, double Top, double Bottom, double Reveal)
+{
+    /// <summary>
+    /// Returns the final width and height, and how far the centre moves along the hand and upwards.
+    /// </summary>
+    internal (double Width, double Height, double Position, double Elevation) Apply(double widthMm, double heightMm) => (widthMm + Left + Right, heightMm + Top + Bottom, (Right - Left) / 2, (Top - Bottom) / 2);
+    public override string ToString() => string.Join(" / ", new[] { Left, Right, Top, Bottom, Reveal }.Select(ProRules.Mm));
+}
+
+/// <summary>
+/// One replacement type with its stud and channel sizes and its default family reveal, all in mm.
+/// </summary>
+internal record StudOption(string Name, double Stud, double Channel, double DefaultReveal);

@@ -827,7 +827,7 @@ namespace Torvino.BWICExchange
         /// <summary>
         /// Whole values drop the decimal: 900.04 prints as "900", while 12.34 prints as "12.3".
         /// </summary>
-        private static string FormatMm(double value)
+        internal static string FormatMm(double value)
         {
             double rounded = Math.Round(value, 1);
 

@@ -14,7 +14,7 @@ namespace Torvino.BWICExchange
 {
     internal static class OnlineLicence
     {
-        internal const string Portal = "https://licensing.example/licensing/";
+        internal static readonly string Portal = Environment.GetEnvironmentVariable("BWIC_LICENSING_PORTAL") ?? "https://licensing.example/licensing/";
         /// <summary>
         /// The folder has no Revit version in it, so every Revit version on this Windows account
         /// shares one device record and one journal.

@@ -7,7 +7,7 @@ namespace Torvino.BWICExchange;
 internal static class ProMetadata
 {
     private static readonly System.Guid Id = new("F24A3E91-9F15-4B73-A371-0C1DD6D78BA6");
-    private static Schema Get()
+    internal static Schema Get()
     {
         var s = Schema.Lookup(Id); if (s != null) return s;
         var b = new SchemaBuilder(Id); b.SetSchemaName("BIMAPPProOpeningMetadata");
@@ -35,6 +35,24 @@ internal static class ProMetadata
     }
     internal static string Read(Element target)
     { var schema = Schema.Lookup(Id); if (schema == null) return ""; var e = target.GetEntity(schema); return e.IsValid() ? e.Get<string>(schema.GetField("Data")) : ""; }
+}
+
+/// <summary>
+/// Records on an imported copy where it came from, in the Pro metadata entity that Audit and the CSV
+/// export read.
+/// </summary>
+internal static class SourceIdentity
+{
+    internal static void Write(FamilyInstance target, FamilyInstance source, RevitLinkInstance link, string workflow)
+    {
+        var schema = ProMetadata.Get(); var e = new Entity(schema);
+        var payload = JsonSerializer.Serialize(new
+        {
+            producedBy = "BIMAPP Pro — BWIC Exchange", version = "1.6.0", workflow, linkUniqueId = link.UniqueId, linkElementId = link.Id.Value,
+            sourceUniqueId = source.UniqueId, sourceElementId = source.Id.Value, sourceFamily = source.Symbol.FamilyName, sourceType = source.Symbol.Name
+        });
+        e.Set<string>(schema.GetField("Data"), payload); target.SetEntity(e);
+    }
 }
 
 internal static class ProPlacement
