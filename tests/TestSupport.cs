@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Win32;
@@ -58,7 +57,7 @@ namespace BWICExchange.Tests
         /// <summary>Opens a model as the example host does.</summary>
         protected static UIApplication Open(string path)
         {
-            var ui = new UIApplication(new Application());
+            var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
             ui.OpenAndActivateDocument(path);
             return ui;
         }
@@ -87,17 +86,28 @@ namespace BWICExchange.Tests
 
         internal Ui()
         {
+            var since = DateTime.Now;
             timer.Tick += (_, _) =>
             {
                 var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && !done.Contains(f));
-                if (form == null || steps.Count == 0 || !form.Text.Contains(steps.Peek().Key)) return;
+                if (form == null || steps.Count == 0 || !form.Text.Contains(steps.Peek().Key))
+                {
+                    // A window left open that no step expects is recorded and closed, so that the test fails instead of waiting.
+                    var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+                    if (top == null) since = DateTime.Now;
+                    else if ((DateTime.Now - since).TotalSeconds > 10) { Texts.Add("unexpected " + Describe(top)); top.Close(); since = DateTime.Now; }
+                    return;
+                }
+                since = DateTime.Now;
                 done.Add(form);
-                Texts.Add(form.Text + ": " + string.Join(" | ", All<Control>(form).Where(c => c is TextBox || c is Label).Select(c => c.Text)));
+                Texts.Add(Describe(form));
                 var act = steps.Dequeue().Value;
                 form.BeginInvoke(new Action(() => act(form)));
             };
             timer.Start();
         }
+
+        private static string Describe(Form form) => form.Text + ": " + string.Join(" | ", All<Control>(form).Where(c => c is TextBox || c is Label).Select(c => c.Text));
 
         public void Dispose() { timer.Stop(); timer.Dispose(); }
 
