@@ -42,8 +42,9 @@ public sealed class ExampleFamiliesCommand : IExternalCommand {
       if (choice == TaskDialogResult.CommandLink1) {
         if (!Directory.Exists(exampleFolder)) throw new DirectoryNotFoundException("The example library is missing. Repair the installation.");
         // UseShellExecute must be true to open a folder in the shell on .NET 8, where the default
-        // is false.
-        Process.Start(new ProcessStartInfo(exampleFolder) { UseShellExecute = true });
+        // is false. Where no shell can open it (Mono on Linux), the folder's path is shown instead.
+        try { Process.Start(new ProcessStartInfo(exampleFolder) { UseShellExecute = true }); }
+        catch (System.ComponentModel.Win32Exception) { TaskDialog.Show("BIMAPP — Example Families", "Open the example library folder: " + exampleFolder); }
         return Result.Succeeded;
       }
       if (choice != TaskDialogResult.CommandLink2) return Result.Cancelled;
