@@ -208,7 +208,9 @@ namespace Torvino.BWICExchange
                 catch(Exception ex){box.Text=ex.Message;}};
             var connect=new System.Windows.Forms.Button{Text="Connect / Buy",AutoSize=true};connect.Click+=delegate{
                 // Pairing needs a registered device, so Connect may show the consent dialog first.
-                try{Connect();var p=Call("pair",new Dictionary<string,object>());string code=p.GetProperty("code").GetString();box.Text="Connection code (valid for 30 minutes):\r\n"+code+"\r\n\r\nEnter this code at https://licensing.example/licensing/\r\nAfter payment, return here and choose Refresh.";Process.Start(new System.Diagnostics.ProcessStartInfo(Portal){UseShellExecute=true});}
+                try{Connect();var p=Call("pair",new Dictionary<string,object>());string code=p.GetProperty("code").GetString();box.Text="Connection code (valid for 30 minutes):\r\n"+code+"\r\n\r\nEnter this code at https://licensing.example/licensing/\r\nAfter payment, return here and choose Refresh.";
+                    // A browser that cannot be opened must not replace the code shown; the text gives the address.
+                    try{Process.Start(new System.Diagnostics.ProcessStartInfo(Portal){UseShellExecute=true});}catch{}}
                 catch(Exception ex){box.Text=ex.Message;}};
             var offline=new System.Windows.Forms.Button{Text="Import offline licence",AutoSize=true};offline.Click+=delegate{SuiteActivation.Show(form);};
             var close=new System.Windows.Forms.Button{Text="Close",AutoSize=true,DialogResult=System.Windows.Forms.DialogResult.Cancel};
