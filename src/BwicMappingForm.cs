@@ -48,7 +48,9 @@ namespace Torvino.BWICExchange
             foreach(DataGridViewRow row in grid.Rows)
             {
                 if(!Convert.ToBoolean(row.Cells["Use"].Value))continue;
-                var target=row.Cells["Target"].Value==null?null:doc.GetElement(new ElementId(Convert.ToInt64(row.Cells["Target"].Value))) as FamilySymbol;
+                // The drop-down leaves the type's id in the cell on Windows, and the label it shows under Mono.
+                var value=row.Cells["Target"].Value;var picked=((List<BwicTargetChoice>)((DataGridViewComboBoxColumn)grid.Columns["Target"]).DataSource).FirstOrDefault(t=>Equals(t.Id,value)||Equals(t.Label,value));
+                var target=picked==null?null:doc.GetElement(new ElementId(picked.Id)) as FamilySymbol;
                 if(target==null){MessageBox.Show(this,"Choose a local replacement type for "+row.Cells["Family"].Value+".","BWIC Mapping");Mappings.Clear();return;}
                 Mappings.Add(Tuple.Create((FamilyInstance)row.Tag,target));
             }

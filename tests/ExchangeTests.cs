@@ -102,7 +102,7 @@ namespace BWICExchange.Tests
             var output = Answers("50:40", "Ok");
             using (new Ui().Then("Review", f =>
             {
-                Row(f, "Twin Stud 300").Cells["Layer"].Value = "Layer 4 | 100 mm | Steel Stud";
+                Ui.Pick(Row(f, "Twin Stud 300").Cells["Layer"], "Layer 4 | 100 mm | Steel Stud");
                 Review(f, "Block 215", "Twin Stud 300");
             }))
                 Assert.Equal(Result.Succeeded, Run(new ImportAllAndExchangeCommand(), ui, out _));
@@ -172,9 +172,9 @@ namespace BWICExchange.Tests
                 Row(f, "Block 215").Cells["Use"].Value = true;
                 var twin = Row(f, "Twin Stud 300");
                 twin.Cells["Use"].Value = true;
-                twin.Cells["Type"].Value = "CStud_92_Channel_94";
+                Ui.Pick(twin.Cells["Type"], "CStud_92_Channel_94");
                 Ui.Click(f, "Create reviewed replacements");
-                twin.Cells["Type"].Value = "Skip — no action";
+                Ui.Pick(twin.Cells["Type"], "Skip — no action");
                 Ui.Click(f, "Create reviewed replacements");
             }).Then("", f => f.Close());
             using (ok)

@@ -12,14 +12,14 @@ namespace BWICExchange.Tests
 {
     public class MappingTests : TestBase
     {
-        /// <summary>Ticks both opening families in the mapping form, each with the first replacement type offered.</summary>
+        /// <summary>Ticks both opening families in the mapping form, each with the first replacement type picked from its drop-down.</summary>
         static void TickBoth(Form form)
         {
             var grid = Ui.All<DataGridView>(form).Single();
             foreach (DataGridViewRow row in grid.Rows)
             {
                 row.Cells["Use"].Value = true;
-                row.Cells["Target"].Value = Targets(grid).First().Id;
+                Ui.Pick(row.Cells["Target"], Targets(grid).First().Label);
             }
             Ui.Click(form, "OK");
         }

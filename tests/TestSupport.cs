@@ -122,6 +122,17 @@ namespace BWICExchange.Tests
 
         internal static void Click(Form form, string text) => All<Button>(form).First(b => b.Text == text).PerformClick();
 
+        /// <summary>Picks the item shown as this text from a grid's drop-down cell through its editing control, as the mouse or keyboard does.</summary>
+        internal static void Pick(DataGridViewCell cell, string text)
+        {
+            var grid = cell.DataGridView;
+            grid.CurrentCell = cell;
+            grid.BeginEdit(true);
+            var combo = (ComboBox)grid.EditingControl;
+            combo.SelectedIndex = combo.FindStringExact(text);
+            grid.EndEdit();
+        }
+
         /// <summary>Types a path into a file dialog and confirms it.</summary>
         internal static void ChooseFile(Form dialog, string path)
         {
