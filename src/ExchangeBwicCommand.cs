@@ -475,6 +475,7 @@ namespace Torvino.BWICExchange
         $"Skipped by wall rule: {skippedUnmapped}\n" +
                     $"Unsupported/no local host: {skippedNoLocalWall}\n" +
                     $"No measurable source centre: {skippedNoSourceCentre}\n" +
+                    $"No usable opening width/height: {skippedNoOpeningWidth}\n" +
                     $"Failed: {failed}\n" +
                     $"New types: {generatedTypesCreated} / reused types: {generatedTypesReused}\n\n" +
                     $"PARAMETER MAPPING\n{review.Map.SourceWidth} → {review.Map.TargetWidth}\n{review.Map.SourceHeight} → {review.Map.TargetHeight}\nDepth: {review.Map.DepthPolicy} → {review.Map.TargetDepth?.ToString() ?? "not transferred"}\n\nC Stud suggestions use only the selected Structure layer; finish/lining is excluded. Opening allowances and family reveal are separate. Source instances are retained. This is not synchronisation.\n\n" +

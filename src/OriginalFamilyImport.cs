@@ -52,10 +52,10 @@ namespace Torvino.BWICExchange
                 if(entity.IsValid()&&entity.Get<string>(schema.GetField("SourceKey"))==key)return candidate;
             }
 
-            // The keys of every type in the source family. Host types with these tags count as the
-            // same definition.
-            var verified=new System.Collections.Generic.HashSet<string>(source.Family.GetFamilySymbolIds()
-                .Select(id=>TypeKey((FamilySymbol)source.Document.GetElement(id))));
+            // The keys of every type in the source model, the shared nested families that come with
+            // the family included. Host types with these tags count as the same definition.
+            var sourceTypes=new FilteredElementCollector(source.Document).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().ToList();
+            var verified=new System.Collections.Generic.HashSet<string>(sourceTypes.Select(TypeKey));
             // A same-named family, ignoring case, must be fully tagged from this source. Any other
             // match throws before anything is copied.
             foreach(var candidate in existing.Where(s=>string.Equals(s.FamilyName,source.FamilyName,System.StringComparison.OrdinalIgnoreCase)))
@@ -81,11 +81,17 @@ namespace Torvino.BWICExchange
             var sourceByName=source.Family.GetFamilySymbolIds().Select(id=>(FamilySymbol)source.Document.GetElement(id))
                 .ToDictionary(s=>s.Name,System.StringComparer.Ordinal);
             // Tags copied types whose names match a source type, so later calls return them in the
-            // first pass.
+            // first pass. Types of nested families that the copy brought in are tagged too, so a
+            // later import that brings them again may reuse them.
             foreach(var candidate in copied)
             {
                 FamilySymbol matched;
                 if(sourceByName.TryGetValue(candidate.Name,out matched))FamilyBatch.Tag(candidate,TypeKey(matched));
+            }
+            foreach(var candidate in new FilteredElementCollector(host).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Where(s=>s.FamilyName!=source.FamilyName&&!existing.Any(e=>e.Id==s.Id)))
+            {
+                var matched=sourceTypes.FirstOrDefault(s=>s.FamilyName==candidate.FamilyName&&s.Name==candidate.Name);
+                if(matched!=null)FamilyBatch.Tag(candidate,TypeKey(matched));
             }
             return copied.FirstOrDefault(s=>s.Name==source.Name)??throw new System.InvalidOperationException("The original family type could not be copied.");
         }

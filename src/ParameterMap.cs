@@ -122,13 +122,14 @@ internal sealed class ProCatalog
                     stud = Get("Profile_Size");
                 double channel = Get("ChannelWidth");
                 // Type names such as "CStud_70_Channel_72" or "50mmCStud 52mm" yield stud 70/50
-                // and channel 72/52. They only fill values the parameters left at zero or below.
-                var match = System.Text.RegularExpressions.Regex.Match(ft.Name, @"(?:CStud[_ ]*(?<s>\d+(?:\.\d+)?)|(?<s>\d+(?:\.\d+)?)mmC(?:Stud)?)[_ ]*(?:Channel[_ ]*)?(?<c>\d+(?:\.\d+)?)(?:mm)?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                // and channel 72/52; "CStud_70" yields stud 70 and no channel. They only fill values
+                // the parameters left at zero or below.
+                var match = System.Text.RegularExpressions.Regex.Match(ft.Name, @"(?:CStud[_ ]*(?<s>\d+(?:\.\d+)?)|(?<s>\d+(?:\.\d+)?)mmC(?:Stud)?)(?:[_ ]*(?:Channel[_ ]*)?(?<c>\d+(?:\.\d+)?)(?:mm)?)?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 if (match.Success)
                 {
                     if (stud <= 0)
                         stud = double.Parse(match.Groups["s"].Value, System.Globalization.CultureInfo.InvariantCulture);
-                    if (channel <= 0)
+                    if (channel <= 0 && match.Groups["c"].Success)
                         channel = double.Parse(match.Groups["c"].Value, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 c.Types.Add(new StudOption(ft.Name, stud, channel, Get("Allowance")));

@@ -198,18 +198,18 @@ namespace BWICExchange.Tests
         {
             var path = Path.Combine(Path.GetTempPath(), "bwic-named-studs.rfa");
             File.WriteAllText(path, "{\"name\":\"Named Studs\",\"placement\":\"OneLevelBasedHosted\",\"parameters\":[{\"name\":\"Profile Type\",\"type\":\"Length\"},{\"name\":\"ChannelWidth\",\"type\":\"Length\"}]," +
-                "\"types\":[{\"name\":\"CStud_70_Channel_72\"},{\"name\":\"92mmCStud 94mm\"},{\"name\":\"CStud_50_Channel_52\",\"values\":{\"Profile Type\":146,\"ChannelWidth\":148}},{\"name\":\"Plain\"}]}");
+                "\"types\":[{\"name\":\"CStud_70_Channel_72\"},{\"name\":\"92mmCStud 94mm\"},{\"name\":\"CStud_50_Channel_52\",\"values\":{\"Profile Type\":146,\"ChannelWidth\":148}},{\"name\":\"Plain\"},{\"name\":\"CStud_95\"}]}");
             var doc = Open(Sample("host.json")).ActiveUIDocument.Document;
             Family family;
             using (var t = new Transaction(doc, "load")) { t.Start(); doc.LoadFamily(path, out family); t.Commit(); }
             var types = ProCatalog.Read(doc, family).Types;
-            Assert.Equal(new[] { "CStud_70_Channel_72 70 72", "92mmCStud 94mm 92 94", "CStud_50_Channel_52 146 148", "Plain 0 0" },
+            Assert.Equal(new[] { "CStud_70_Channel_72 70 72", "92mmCStud 94mm 92 94", "CStud_50_Channel_52 146 148", "Plain 0 0", "CStud_95 95 0" },
                 types.Select(s => $"{s.Name} {Math.Round(s.Stud, 6)} {Math.Round(s.Channel, 6)}"));
             Assert.Equal("CStud_50_Channel_52", ProRules.Match(190, types));
             Assert.Equal("92mmCStud 94mm", ProRules.Match(94, types));
             Assert.Equal("CStud_70_Channel_72", ProRules.Match(93.9, types));
             Assert.Null(ProRules.Match(60, types));
-            Assert.Equal("Stud only", ProRules.Match(96, types.Append(new StudOption("Stud only", 95, 0, 0))));
+            Assert.Equal("CStud_95", ProRules.Match(96, types));
         }
 
         [Fact]

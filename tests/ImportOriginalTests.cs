@@ -19,6 +19,7 @@ namespace BWICExchange.Tests
             var ui = Open(Sample("host.json"));
             var doc = ui.ActiveUIDocument.Document;
             var link = (RevitLinkInstance)doc.GetElement(new ElementId(50));
+            // The second source type (42's) brings the shared nested "Opening Frame" that the first copy brought in.
             var output = Answers("50:40", "Ok");
             Assert.Equal(Result.Succeeded, Run(new ImportAllByFamilyCommand(), ui, out _));
             Assert.Contains("Created: 4\nAlready imported: 0\nFailed: 1", output.ToString());

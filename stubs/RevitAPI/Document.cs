@@ -106,7 +106,8 @@ namespace Autodesk.Revit.DB
         Family ReadFamily(JsonElement j, string name, bool model)
         {
             var f = new Family { name = name, cat = Str(j, "category"), id = model ? Id(j) : null,
-                placement = Enum.TryParse(Str(j, "placement"), out FamilyPlacementType pt) ? pt : FamilyPlacementType.OneLevelBased };
+                placement = Enum.TryParse(Str(j, "placement"), out FamilyPlacementType pt) ? pt : FamilyPlacementType.OneLevelBased,
+                nested = Arr(j, "nested").Select(x => x.GetString()).ToList() };
             if (Has(j, "box", out var b) && b.ValueKind == JsonValueKind.Object)
                 f.box = new[] { "width", "height", "depth" }.Select(k => Has(b, k, out var v) ? v.ValueKind == JsonValueKind.String ? v.GetString() : v.ValueKind == JsonValueKind.Number ? (object)v.GetDouble() : null : null).ToArray();
             long n = 1;
@@ -236,11 +237,13 @@ namespace Autodesk.Revit.DB
         public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
             => (document.GetElement(elementToMove) ?? throw new Exceptions.ArgumentException("The element does not exist in the document.")).MoveBy(translation);
 
-        /// <summary>Copies family types (and their family when missing) between documents; same-named types go to the handler.</summary>
+        /// <summary>Copies family types (and their family when missing) between documents, with every type of the
+        /// families they nest (named in the family's "nested" list); same-named types go to the handler.</summary>
         public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementsToCopy, Document destinationDocument, Transform transform, CopyPasteOptions options)
         {
             var dest = destinationDocument; dest.Change(null);
-            var symbols = elementsToCopy.Select(i => sourceDocument.GetElement(i) as FamilySymbol ?? throw new Exceptions.ArgumentException("The stand-in copies family types only.")).ToList();
+            var requested = elementsToCopy.Select(i => sourceDocument.GetElement(i) as FamilySymbol ?? throw new Exceptions.ArgumentException("The stand-in copies family types only.")).ToList();
+            var symbols = requested.Concat(sourceDocument.Of<FamilySymbol>().Where(n => requested.Any(s => s.family.nested.Contains(n.FamilyName)))).ToList();
             FamilySymbol Existing(FamilySymbol s) => dest.Of<FamilySymbol>().FirstOrDefault(d => d.FamilyName == s.FamilyName && d.Name == s.Name);
             var clashes = symbols.Select(Existing).Where(d => d != null).Select(d => d.Id).Distinct().ToList();
             if (clashes.Count > 0 && options?.handler?.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(dest, clashes)) == DuplicateTypeAction.Abort)
@@ -253,7 +256,7 @@ namespace Autodesk.Revit.DB
                 {
                     var src = s.family;
                     var f = dest.Of<Family>().FirstOrDefault(x => x.Name == src.Name)
-                        ?? dest.Add(new Family { name = src.name, cat = src.cat, placement = src.placement, box = src.box, defs = src.defs });
+                        ?? dest.Add(new Family { name = src.name, cat = src.cat, placement = src.placement, box = src.box, defs = src.defs, nested = src.nested });
                     d = new FamilySymbol { family = f, name = s.name, cat = f.cat };
                     foreach (var kv in s.values)
                     {
@@ -263,7 +266,7 @@ namespace Autodesk.Revit.DB
                     }
                     dest.Add(d);
                 }
-                result.Add(d.Id);
+                if (requested.Contains(s)) result.Add(d.Id);
             }
             return result;
         }

@@ -122,7 +122,7 @@ namespace Autodesk.Revit.DB
 
     public class Family : Element
     {
-        internal FamilyPlacementType placement; internal object[] box; internal List<ParamDef> defs = new List<ParamDef>();
+        internal FamilyPlacementType placement; internal object[] box; internal List<ParamDef> defs = new List<ParamDef>(); internal List<string> nested = new List<string>();
         public FamilyPlacementType FamilyPlacementType => placement;
         internal IEnumerable<FamilySymbol> Symbols => doc.Of<FamilySymbol>().Where(s => s.family == this);
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(Symbols.Select(s => s.Id));
