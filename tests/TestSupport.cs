@@ -26,6 +26,8 @@ namespace BWICExchange.Tests
         static TestBase()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+            // Mono's file dialog falls back to the desktop when the folder it remembers is gone; it must exist.
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateDirectory(Data).FullName);
             Environment.SetEnvironmentVariable("BWIC_LICENSING_PORTAL", Portal.Prefix);
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography"))
                 if (key.GetValue("MachineGuid") == null) key.SetValue("MachineGuid", Guid.NewGuid().ToString());
