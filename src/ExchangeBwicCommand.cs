@@ -229,19 +229,18 @@ namespace Torvino.BWICExchange
                             // millimetres only for Apply and back again at 197. For example,
                             // 3.2808 ft × 304.8 = 1000 mm; an allowance then changes that to 1050
                             // mm, which is 3.4449 ft again.
-                            double opWidthMm = review.Map.Width(source);
-                            double opHeightMm = review.Map.Height(source);
+                            double openingWidth = review.Map.Width(source);
+                            double openingHeight = review.Map.Height(source);
                             bool widthFound = true;
                             bool heightFound = true;
-                            string sw = review.Map.SourceWidth.ToString(), sh = review.Map.SourceHeight.ToString();
                             var allow = review.Allowances(current);
-                            (opWidthMm, opHeightMm, double positionMm, double elevationMm) = allow.Apply(opWidthMm * 304.8, opHeightMm * 304.8);
-                            opWidthMm /= 304.8;
-                            opHeightMm /= 304.8;
+                            (openingWidth, openingHeight, double positionMm, double elevationMm) = allow.Apply(openingWidth * 304.8, openingHeight * 304.8);
+                            openingWidth /= 304.8;
+                            openingHeight /= 304.8;
                             TryGetLengthFromInstanceOrType(source, SourceDepthParameterNames, out double sourceDepthInternal, out string sourceDepthParameter);
                             // Allowances can reduce a size to zero or below. Such sources are
                             // counted and skipped, not placed.
-                            if (!widthFound || !heightFound || opWidthMm <= 0 || opHeightMm <= 0)
+                            if (!widthFound || !heightFound || openingWidth <= 0 || openingHeight <= 0)
                             {
                                 skippedNoOpeningWidth++;
                                 AddIssue(issues,
@@ -274,12 +273,12 @@ namespace Torvino.BWICExchange
                             // The hand direction runs along the wall. The position allowance
                             // shifts the target centre along it, and a hand vector with any Z
                             // component means the source is tilted.
-                            var sourceFacing = linkTransform.OfVector(source.HandOrientation).Normalize();
-                            if (Math.Abs(sourceFacing.Z) > 1e-5) throw new InvalidOperationException("Tilted source openings require separate review.");
+                            var sourceHand = linkTransform.OfVector(source.HandOrientation).Normalize();
+                            if (Math.Abs(sourceHand.Z) > 1e-5) throw new InvalidOperationException("Tilted source openings require separate review.");
                             // sourcePoint becomes the target centre used at 338. For example, a
                             // position of 50 mm and an elevation of 100 mm add 0.164 ft along the
                             // hand direction and 0.328 ft upward.
-                            sourcePoint = nearestInsertionPoint + sourceFacing.Multiply(positionMm / 304.8) + XYZ.BasisZ.Multiply(elevationMm / 304.8);
+                            sourcePoint = nearestInsertionPoint + sourceHand.Multiply(positionMm / 304.8) + XYZ.BasisZ.Multiply(elevationMm / 304.8);
 
                             if (nearestWall == null ||
                                 nearestDistance > maxDistance)
@@ -289,13 +288,13 @@ namespace Torvino.BWICExchange
                                 string nearestText;
                                 if (!double.IsInfinity(nearestDistance))
                                 {
-                                    double nearestFeet =
+                                    double nearestMetres =
                                         UnitUtils.ConvertFromInternalUnits(
                                             nearestDistance,
                                             UnitTypeId.Meters);
 
                                     nearestText =
-                                        nearestFeet.ToString(
+                                        nearestMetres.ToString(
                                             "0.00",
                                             CultureInfo.InvariantCulture) + " m";
                                 }
@@ -322,8 +321,8 @@ namespace Torvino.BWICExchange
                                     "has an invalid thickness.");
                             }
 
-                            double widthMm = ToMillimetres(opWidthMm);
-                            double heightMm = ToMillimetres(opHeightMm);
+                            double widthMm = ToMillimetres(openingWidth);
+                            double heightMm = ToMillimetres(openingHeight);
                             double wallMm = ToMillimetres(wallThicknessInternal);
 
                             // Each source gets its own sub-transaction inside the outer one.
@@ -342,7 +341,7 @@ namespace Torvino.BWICExchange
                             // The cache key combines sizes rounded to 0.1 mm with the exact
                             // internal sizes, the master type, the reveal and the cut depth.
                             // Sources reuse a generated type only when all of these agree.
-                            string geometryKey = CreateTypeKey(widthMm, heightMm, wallMm) + "|" + opWidthMm.ToString("R", CultureInfo.InvariantCulture) + "|" + opHeightMm.ToString("R", CultureInfo.InvariantCulture) + "|" + masterSymbol.Id.Value + "|" + ProRules.Mm(allow.Reveal) + "|" + cutDepthInternal.ToString("R", CultureInfo.InvariantCulture);
+                            string geometryKey = CreateTypeKey(widthMm, heightMm, wallMm) + "|" + openingWidth.ToString("R", CultureInfo.InvariantCulture) + "|" + openingHeight.ToString("R", CultureInfo.InvariantCulture) + "|" + masterSymbol.Id.Value + "|" + ProRules.Mm(allow.Reveal) + "|" + cutDepthInternal.ToString("R", CultureInfo.InvariantCulture);
                             // The name is coarser than the key because its sizes are rounded. That
                             // is why the type found by name at 286 must still pass the depth
                             // check.
@@ -415,7 +414,7 @@ namespace Torvino.BWICExchange
                             // any copied values.
                             CopyOtherCompatibleInstanceParameters(source, generatedInstance);
 
-                            ProPlacement.Apply(generatedInstance, review.Map, review.SelectedStud(masterSymbol.Name), opWidthMm, opHeightMm, cutDepthInternal, allow, reusedType);
+                            ProPlacement.Apply(generatedInstance, review.Map, review.SelectedStud(masterSymbol.Name), openingWidth, openingHeight, cutDepthInternal, allow, reusedType);
                             activeDocument.Regenerate();
                             // Flipping can move the instance's geometry. The orientation is
                             // therefore matched before the size check at 337 and the centre
@@ -425,7 +424,7 @@ namespace Torvino.BWICExchange
                             // This is checked after the flips and regenerations. A mapped size
                             // that did not land within 1e-7 ft throws, which rolls back this
                             // source only.
-                            if (Math.Abs(review.Map.TargetWidth.Get(generatedInstance).AsDouble() - opWidthMm) > 1e-7 || Math.Abs(review.Map.TargetHeight.Get(generatedInstance).AsDouble() - opHeightMm) > 1e-7) throw new InvalidOperationException("Mapped opening dimensions did not transfer exactly.");
+                            if (Math.Abs(review.Map.TargetWidth.Get(generatedInstance).AsDouble() - openingWidth) > 1e-7 || Math.Abs(review.Map.TargetHeight.Get(generatedInstance).AsDouble() - openingHeight) > 1e-7) throw new InvalidOperationException("Mapped opening dimensions did not transfer exactly.");
                             FamilyGeometryCenter.Align(activeDocument, generatedInstance, sourcePoint);
                             ProMetadata.Write(generatedInstance, source, currentSourceKey, review.Map, rule, allow);
                             FamilyBatch.Tag(generatedInstance, tracking);
@@ -465,7 +464,7 @@ namespace Torvino.BWICExchange
                     permit.Complete(created);
                 }
 
-                string report_ =
+                string summary =
                     $"ELVENEX Pro — BWIC Exchange\n\n" +
                     $"Source family: {sourceFamily}\n" +
                     $"Source instances: {sourceInstances.Count}\n" +
@@ -481,8 +480,8 @@ namespace Torvino.BWICExchange
                     $"PARAMETER MAPPING\n{review.Map.SourceWidth} → {review.Map.TargetWidth}\n{review.Map.SourceHeight} → {review.Map.TargetHeight}\nDepth: {review.Map.DepthPolicy} → {review.Map.TargetDepth?.ToString() ?? "not transferred"}\n\nC Stud suggestions use only the selected Structure layer; finish/lining is excluded. Opening allowances and family reveal are separate. Source instances are retained. This is not synchronisation.\n\n" +
                     $"Generated type fields: seed/configuration + OW / OH / WT / RV / D (mm). Review the result in plan, section and 3D. Export CSV for dimensions and source/mapping metadata.";
 
-                if (issues.Count > 0) report_ += "\n\nFIRST ISSUES:\n" + string.Join("\n", issues);
-                if (report != null) report(report_); else TaskDialog.Show("ELVENEX Pro — BWIC Exchange - Result", report_);
+                if (issues.Count > 0) summary += "\n\nFIRST ISSUES:\n" + string.Join("\n", issues);
+                if (report != null) report(summary); else TaskDialog.Show("ELVENEX Pro — BWIC Exchange - Result", summary);
 
                 return Result.Succeeded;
             }
