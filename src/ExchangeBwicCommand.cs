@@ -59,10 +59,10 @@ namespace Torvino.BWICExchange
             try
             {
                 // Picking is skipped when a seed is supplied. Pressing Esc throws the cancel
-                // exception handled at 392.
+                // exception handled at the end of this method.
                 Reference sourceReference = mappedSeed == null ? uiDocument.Selection.PickObject(currentModel ? ObjectType.Element : ObjectType.LinkedElement, "Select one source opening / BWIC family instance") : null;
                 // For a linked pick, the reference's ElementId is the link instance in the host
-                // document. The element inside the link is read through LinkedElementId at 67.
+                // document. The element inside the link is read through LinkedElementId below.
                 RevitLinkInstance linkInstance = currentModel ? null : mappedLink ?? activeDocument.GetElement(sourceReference.ElementId) as RevitLinkInstance;
                 if (!currentModel && linkInstance == null) throw new InvalidOperationException("Select an instance in a loaded Revit link.");
 
@@ -79,7 +79,7 @@ namespace Torvino.BWICExchange
                 string currentSourceKey = currentModel ? "LOCAL:" + activeDocument.ProjectInformation.UniqueId : linkInstance.UniqueId;
                 string sourceFamily = sourceOpening.Symbol.FamilyName;
                 // In the current model, instances that already carry the tracking entity written
-                // at 340 are removed. Replacements generated earlier are therefore never taken as
+                // by the placement loop are removed. Replacements generated earlier are therefore never taken as
                 // new sources.
                 List<FamilyInstance> sourceInstances = individual ? new List<FamilyInstance> { sourceOpening } : FamilyBatch.Collect(linkDocument, sourceOpening); if (currentModel) sourceInstances = sourceInstances.Where(i => !i.GetEntity(FamilyBatch.TrackingSchema()).IsValid()).ToList();
                 if (sourceInstances.Count == 0)
@@ -138,7 +138,7 @@ namespace Torvino.BWICExchange
                         item.Wall = near;
                         item.Distance = distance;
                         // Distance is measured in plan. Sources that fail here keep a null Wall
-                        // and an error message, and are counted again at 179.
+                        // and an error message, and are counted again in the placement loop.
                         if (item.Wall == null || distance > maxDistance)
                         {
                             item.Error = "No local wall within the supported host distance";
@@ -157,15 +157,15 @@ namespace Torvino.BWICExchange
                 using var review = new ProReview(activeDocument, openings, sourceOpening, masterSymbol);
                 if (review.ShowDialog(new RevitWindow(commandData.Application.MainWindowHandle)) != DialogResult.OK)
                     return Result.Cancelled;
-                // Rules are keyed by wall type id (see 184). An empty set means every wall type
+                // Rules are keyed by wall type id. An empty set means every wall type
                 // was skipped in the review.
                 if (review.Rules.Count == 0)
                 {
                     if (report != null) report("All wall types skipped. No placement or generated types."); else TaskDialog.Show("ELVENEX Pro — BWIC Exchange", "All wall types skipped. No replacements or generated types were created.");
                     return Result.Cancelled;
                 }
-                // The first rule's symbol is used only for the activation at 167. Each source
-                // takes its own rule's symbol at 185.
+                // The first rule's symbol is used only for the activation below. Each source
+                // takes its own rule's symbol in the placement loop.
                 masterSymbol = review.Rules.Values.First().Symbol;
                 int created = 0;
                 int generatedTypesCreated = 0;
@@ -176,20 +176,20 @@ namespace Torvino.BWICExchange
                 int skippedNoSourceCentre = 0;
                 int skippedNoLocalWall = 0;
                 int failed = 0;
-                // This set holds the keys already tagged in the document. It grows at 349, so a
+                // This set holds the keys already tagged in the document. It grows after each placement, so a
                 // source repeated in the same run is skipped the second time.
                 HashSet<string> alreadyTracked = FamilyBatch.Existing(activeDocument);
                 var issues = new List<string>();
                 var generatedTypesByGeometry = new Dictionary<string, FamilySymbol>(StringComparer.OrdinalIgnoreCase);
 
-                // There is one outer transaction for the whole run. If Revit rejects it at 364,
+                // There is one outer transaction for the whole run. If Revit rejects its commit,
                 // every placement in the run is discarded, even those whose sub-transactions
                 // committed.
                 using (var transaction = new Transaction(activeDocument, "ELVENEX Pro — BWIC Exchange - Center-to-center placement"))
                 {
                     transaction.Start();
                     var diagnostics = new PlacementFailureHandler();
-                    // The preprocessor collects failure messages. They are reported at 367 when
+                    // The preprocessor collects failure messages. They are reported below when
                     // the outer commit does not succeed.
                     transaction.SetFailureHandlingOptions(transaction.GetFailureHandlingOptions().SetClearAfterRollback(true).SetFailuresPreprocessor(diagnostics));
 
@@ -203,7 +203,7 @@ namespace Torvino.BWICExchange
 
                     foreach (var source in sourceInstances)
                     {
-                        // openings holds one entry per source, added at 136, so the lookup always
+                        // openings holds one entry per source, added above, so the lookup always
                         // finds a match.
                         try
                         {                            var current = openings.First(x => x.Source.Id == source.Id);
@@ -226,7 +226,7 @@ namespace Torvino.BWICExchange
                             if (created >= permit.Quota) { AddIssue(issues, "Trial allowance reached. Remaining source elements were not exchanged. Open My Licence to subscribe."); break; }
 
                             // The mapped sizes arrive in internal feet. They are turned into
-                            // millimetres only for Apply and back again at 197. For example,
+                            // millimetres only for Apply and back again. For example,
                             // 3.2808 ft × 304.8 = 1000 mm; an allowance then changes that to 1050
                             // mm, which is 3.4449 ft again.
                             double openingWidth = review.Map.Width(source);
@@ -275,7 +275,7 @@ namespace Torvino.BWICExchange
                             // component means the source is tilted.
                             var sourceHand = linkTransform.OfVector(source.HandOrientation).Normalize();
                             if (Math.Abs(sourceHand.Z) > 1e-5) throw new InvalidOperationException("Tilted source openings require separate review.");
-                            // sourcePoint becomes the target centre used at 338. For example, a
+                            // sourcePoint becomes the target centre used for alignment. For example, a
                             // position of 50 mm and an elevation of 100 mm add 0.164 ft along the
                             // hand direction and 0.328 ft upward.
                             sourcePoint = nearestInsertionPoint + sourceHand.Multiply(positionMm / 304.8) + XYZ.BasisZ.Multiply(elevationMm / 304.8);
@@ -327,8 +327,8 @@ namespace Torvino.BWICExchange
 
                             // Each source gets its own sub-transaction inside the outer one.
                             // Disposing it without a commit rolls it back, so a throw anywhere up
-                            // to 345 undoes only this source's duplicated type, instance, metadata
-                            // and tag. The catch at 354 then counts it as failed.
+                            // to its commit undoes only this source's duplicated type, instance, metadata
+                            // and tag. The catch below then counts it as failed.
                             using var typeTransaction =
                                 new SubTransaction(activeDocument);
 
@@ -343,7 +343,7 @@ namespace Torvino.BWICExchange
                             // Sources reuse a generated type only when all of these agree.
                             string geometryKey = CreateTypeKey(widthMm, heightMm, wallMm) + "|" + openingWidth.ToString("R", CultureInfo.InvariantCulture) + "|" + openingHeight.ToString("R", CultureInfo.InvariantCulture) + "|" + masterSymbol.Id.Value + "|" + ProRules.Mm(allow.Reveal) + "|" + cutDepthInternal.ToString("R", CultureInfo.InvariantCulture);
                             // The name is coarser than the key because its sizes are rounded. That
-                            // is why the type found by name at 286 must still pass the depth
+                            // is why the type found by name below must still pass the depth
                             // check.
                             string typeName = ProRules.TypeName(masterSymbol.Name, widthMm, heightMm, wallMm, allow.Reveal) + "_D" + ProRules.Mm(cutDepthInternal*304.8);
 
@@ -417,8 +417,8 @@ namespace Torvino.BWICExchange
                             ProPlacement.Apply(generatedInstance, review.Map, review.SelectedStud(masterSymbol.Name), openingWidth, openingHeight, cutDepthInternal, allow, reusedType);
                             activeDocument.Regenerate();
                             // Flipping can move the instance's geometry. The orientation is
-                            // therefore matched before the size check at 337 and the centre
-                            // alignment at 338, and alignment runs last.
+                            // therefore matched before the size check and the centre
+                            // alignment, and alignment runs last.
                             TryAlignFacing(generatedInstance, source, linkTransform, activeDocument);
                             activeDocument.Regenerate();
                             // This is checked after the flips and regenerations. A mapped size
