@@ -17,12 +17,12 @@ public sealed class ImportAllByFamilyCommand : IExternalCommand
         try
         {
             var r = ui.Selection.PickObject(ObjectType.LinkedElement, "Select one linked family instance to import all instances of its original family.");
-            var host = ui.Document; var link = host.GetElement(r.ElementId) as RevitLinkInstance; var ld = link?.GetLinkDocument(); var seed = ld?.GetElement(r.LinkedElementId) as FamilyInstance;
+            var host = ui.Document; var link = host.GetElement(r.ElementId) as RevitLinkInstance; var linkDocument = link?.GetLinkDocument(); var seed = linkDocument?.GetElement(r.LinkedElementId) as FamilyInstance;
             if (seed?.Symbol is null) throw new InvalidOperationException("Select a family instance in a loaded Revit link.");
             // Only one-level-based hosted families are accepted, because each instance is
             // re-placed on a local wall.
             if (seed.Symbol.Family.FamilyPlacementType != FamilyPlacementType.OneLevelBasedHosted) throw new InvalidOperationException("Original import currently supports wall-hosted, one-level-based hosted families only.");
-            var rows = FamilyBatch.Collect(ld!, seed);
+            var rows = FamilyBatch.Collect(linkDocument!, seed);
             if (new TaskDialog("BWIC Exchange - Import All by Family")
             {
                 MainInstruction = "Import original family: " + seed.Symbol.FamilyName,
@@ -32,7 +32,7 @@ public sealed class ImportAllByFamilyCommand : IExternalCommand
             // Candidate hosts are walls with a LocationCurve, the geometry the nearest-wall search
             // measures against.
             var walls = new FilteredElementCollector(host).OfClass(typeof(Wall)).Cast<Wall>().Where(w => w.Location is LocationCurve).ToList();
-            var have = FamilyBatch.Existing(host); var m = new List<string>(); int n = 0, sk = 0, fl = 0;
+            var have = FamilyBatch.Existing(host); var messages = new List<string>(); int created = 0, skipped = 0, failed = 0;
             using (var t = new Transaction(host, "Import all original family instances"))
             {
                 // Errors raised during commit are collected by the handler and force a full
@@ -43,7 +43,7 @@ public sealed class ImportAllByFamilyCommand : IExternalCommand
                     // The key joins the link's UniqueId with the source's UniqueId. Instances
                     // already tagged with it are counted as already imported, so a rerun creates
                     // no duplicates.
-                    string key = OriginalFamilyImport.InstanceKey(link.UniqueId, src.UniqueId); if (have.Contains(key)) { sk++; continue; }
+                    string key = OriginalFamilyImport.InstanceKey(link.UniqueId, src.UniqueId); if (have.Contains(key)) { skipped++; continue; }
                     // Each instance gets its own subtransaction, so a failure undoes only that
                     // instance and the loop goes on.
                     using var st = new SubTransaction(host); st.Start();
@@ -59,15 +59,15 @@ public sealed class ImportAllByFamilyCommand : IExternalCommand
                         if (st.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit did not commit the instance.");
                         // Recording the key also stops a repeated source in the same run from
                         // being placed twice.
-                        have.Add(key); n++;
+                        have.Add(key); created++;
                     }
-                    catch (Exception exception) { if (st.GetStatus() == TransactionStatus.Started) st.RollBack(); fl++; if (m.Count < 30) m.Add("Source " + src.Id.Value + ": " + exception.Message); }
+                    catch (Exception exception) { if (st.GetStatus() == TransactionStatus.Started) st.RollBack(); failed++; if (messages.Count < 30) messages.Add("Source " + src.Id.Value + ": " + exception.Message); }
                 }
                 // If the outer commit is rejected, every instance counted as created is discarded
                 // too.
                 if (t.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit rejected the import. All changes were rolled back.\n" + string.Join("\n", handler.Errors));
             }
-            TaskDialog.Show("BWIC Exchange - Original Import Result", "Original family: " + seed.Symbol.FamilyName + "\nSource instances: " + rows.Count + "\nCreated: " + n + "\nAlready imported: " + sk + "\nFailed: " + fl + "\n\n" + string.Join("\n", m) + "\n\nVerify geometry, type/instance parameters, hosts, void cuts and duplicates before saving or issuing the model. This is not automatic synchronization.");
+            TaskDialog.Show("BWIC Exchange - Original Import Result", "Original family: " + seed.Symbol.FamilyName + "\nSource instances: " + rows.Count + "\nCreated: " + created + "\nAlready imported: " + skipped + "\nFailed: " + failed + "\n\n" + string.Join("\n", messages) + "\n\nVerify geometry, type/instance parameters, hosts, void cuts and duplicates before saving or issuing the model. This is not automatic synchronization.");
             return Result.Succeeded;
         }
         catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
